@@ -9,7 +9,7 @@ public class AdminForm : Form
     /// <summary>
     /// Every request posts this URL with the form fields built in ApiPostAsync.
     /// </summary>
-    private const string ApiUrl = "https://license-api.example/api.php";
+    private static string ApiUrl => Environment.GetEnvironmentVariable("GARDETEC_ADMIN_API_URL") ?? "https://license-api.example/api.php";
     private const string AdminSecret = "ADMIN_SECRET_PLACEHOLDER";
 
     /// <summary>

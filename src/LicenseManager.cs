@@ -13,7 +13,7 @@ namespace BraraVio
 {
     public class LicenseManager
     {
-        private const string ApiUrl = "https://licensing.example/api-2.php";
+        private static string ApiUrl => Environment.GetEnvironmentVariable("GARDETEC_LICENSE_API_URL") ?? "https://licensing.example/api-2.php";
         private static readonly HttpClient Http = new HttpClient { Timeout = TimeSpan.FromSeconds(15) };
         private readonly string _localKeyPath;
 
