@@ -35,8 +35,8 @@ public static class AppTheme
     // Акцентные цвета
     public static Color AccentOrange { get; private set; } = Color.FromArgb(255, 165, 0);
     /// <summary>
-    /// Only the dark-red and dark-blue palettes assign accent and status colours. Dark and light
-    /// leave them at whatever values they currently hold.
+    /// The dark-red and dark-blue palettes assign their own accent and status colours. Dark and
+    /// light restore these defaults through ApplyDefaultAccents.
     /// </summary>
     public static Color AccentBlue   { get; private set; } = Color.FromArgb(100, 180, 255);
     public static Color AccentGreen  { get; private set; } = Color.FromArgb(100, 200, 100);
@@ -102,6 +102,20 @@ public static class AppTheme
         TextSecondary = Color.FromArgb(130, 130, 150);
         TextMuted     = Color.FromArgb(80, 80, 100);
         BgButtonDanger = Color.FromArgb(80, 50, 50);
+        ApplyDefaultAccents();
+    }
+
+    // ---------- Акценты тёмной и светлой ----------
+    private static void ApplyDefaultAccents()
+    {
+        AccentOrange  = Color.FromArgb(255, 165, 0);
+        AccentBlue    = Color.FromArgb(100, 180, 255);
+        AccentGreen   = Color.FromArgb(100, 200, 100);
+        AccentRed     = Color.FromArgb(200, 100, 100);
+        AccentPurple  = Color.FromArgb(180, 130, 220);
+        AccentGold    = Color.FromArgb(210, 160, 60);
+        StatusActive   = Color.LimeGreen;
+        StatusInactive = Color.Gray;
     }
 
     // ---------- Тёмно-красная ----------
@@ -169,5 +183,6 @@ public static class AppTheme
         TextSecondary = Color.FromArgb(100, 100, 120);
         TextMuted     = Color.FromArgb(150, 150, 170);
         BgButtonDanger = Color.FromArgb(220, 180, 180);
+        ApplyDefaultAccents();
     }
 }

@@ -21,9 +21,12 @@ namespace BraraVio.Tests
             Assert.Equal(Color.FromArgb(10, 16, 30), AppTheme.BgPrimary);
 
             AppTheme.Apply("light");
+            Assert.Equal(Color.FromArgb(100, 180, 255), AppTheme.AccentBlue);
+            AppTheme.Apply("dark-red");
             AppTheme.Apply("Light");
             Assert.True(AppTheme.IsDark);
             Assert.Equal(Color.FromArgb(18, 18, 24), AppTheme.BgPrimary);
+            Assert.Equal(Color.LimeGreen, AppTheme.StatusActive);
         }
     }
 }
