@@ -12,13 +12,13 @@ namespace BraraVio
     /// </summary>
     public class Logger
     {
-        private static Logger _instance;
+        private static readonly Lazy<Logger> _instance = new Lazy<Logger>(() => new Logger());
         private readonly List<LogEntry> _logs = new List<LogEntry>();
         private readonly object _lock = new object();
         private readonly string _logDirectory;
         private bool _debugMode = false;
 
-        public static Logger Instance => _instance ?? (_instance = new Logger());
+        public static Logger Instance => _instance.Value;
         public event Action<LogEntry> OnNewLog;
 
         public bool DebugMode
@@ -67,8 +67,13 @@ namespace BraraVio
             {
                 // Every Error or Critical entry writes the whole buffer to a new file. Two such
                 // entries within the same second write to the same file name, and the later write
-                // overwrites the earlier one.
-                SaveToFile();
+                // overwrites the earlier one. Write failures are ignored here, so a failed save
+                // does not propagate into Log.
+                try
+                {
+                    SaveToFile();
+                }
+                catch { }
             }
         }
 
@@ -186,7 +191,7 @@ namespace BraraVio
             sb.AppendLine("Timestamp,Level,Category,BotName,Message,Details");
             foreach (var log in logs)
             {
-                sb.AppendLine($"\"{log.Timestamp:yyyy-MM-dd HH:mm:ss}\",\"{log.Level}\",\"{log.Category}\",\"{log.BotName ?? ""}\",\"{EscapeCsv(log.Message)}\",\"{EscapeCsv(log.Details ?? "")}\"");
+                sb.AppendLine($"\"{log.Timestamp:yyyy-MM-dd HH:mm:ss}\",\"{log.Level}\",\"{EscapeCsv(log.Category ?? "")}\",\"{EscapeCsv(log.BotName ?? "")}\",\"{EscapeCsv(log.Message)}\",\"{EscapeCsv(log.Details ?? "")}\"");
             }
 
             return sb.ToString();
@@ -204,14 +209,9 @@ namespace BraraVio
         /// </summary>
         public void SaveToFile(string filename = null)
         {
-            // Write failures are ignored, so a failed save does not propagate into Log.
-            try
-            {
-                filename ??= $"log_{DateTime.Now:yyyy-MM-dd_HH-mm-ss}.txt";
-                var path = Path.Combine(_logDirectory, filename);
-                File.WriteAllText(path, ExportToText());
-            }
-            catch { }
+            filename ??= $"log_{DateTime.Now:yyyy-MM-dd_HH-mm-ss}.txt";
+            var path = Path.Combine(_logDirectory, filename);
+            File.WriteAllText(path, ExportToText());
         }
 
         /// <summary>
