@@ -285,10 +285,10 @@ public class AdminForm : Form
         {
             // A wrapped cause, such as a socket error inside HttpRequestException, is shown with
             // the outer type name.
-            var inner = ex.InnerException != null
+            var message = ex.InnerException != null
                 ? ex.GetType().Name + ": " + ex.InnerException.Message
                 : ex.GetType().Name + ": " + ex.Message;
-            SetStatus(inner, Color.Red);
+            SetStatus(message, Color.Red);
         }
     }
 
@@ -336,9 +336,9 @@ public class AdminForm : Form
                 var isActive = l.GetProperty("is_active").GetString() == "1";
                 var expired = expRaw is not null &&
                               DateTime.TryParse(expRaw, out var dd) && dd < DateTime.UtcNow;
-                var actStatus = l.GetProperty("activated_at").ValueKind != JsonValueKind.Null;
+                var activated = l.GetProperty("activated_at").ValueKind != JsonValueKind.Null;
                 // Precedence is off, then expired, then activated, then waiting.
-                var status = !isActive ? "Выкл" : expired ? "Истёк" : actStatus ? "Активен" : "Ожидает";
+                var status = !isActive ? "Выкл" : expired ? "Истёк" : activated ? "Активен" : "Ожидает";
 
                 var idx = _grid.Rows.Add(id, key, days, created, exp, hwidShort, status);
                 // Colours are matched on the status text, so renaming a status above means
@@ -351,10 +351,10 @@ public class AdminForm : Form
         }
         catch (Exception ex)
         {
-            var inner = ex.InnerException != null
+            var message = ex.InnerException != null
                 ? ex.GetType().Name + ": " + ex.InnerException.Message
                 : ex.GetType().Name + ": " + ex.Message;
-            SetStatus(inner, Color.Red);
+            SetStatus(message, Color.Red);
         }
     }
 
