@@ -33,19 +33,19 @@ public static class AppTheme
     public static Color BgButtonDanger { get; private set; }
 
     // Акцентные цвета
-    public static Color AccentOrange { get; private set; } = Color.FromArgb(255, 165, 0);
+    public static Color AccentOrange { get; private set; }
     /// <summary>
     /// The dark-red and dark-blue palettes assign their own accent and status colours. Dark and
-    /// light restore these defaults through ApplyDefaultAccents.
+    /// light, and so the static constructor, set them through ApplyDefaultAccents.
     /// </summary>
-    public static Color AccentBlue   { get; private set; } = Color.FromArgb(100, 180, 255);
-    public static Color AccentGreen  { get; private set; } = Color.FromArgb(100, 200, 100);
-    public static Color AccentRed    { get; private set; } = Color.FromArgb(200, 100, 100);
-    public static Color AccentPurple { get; private set; } = Color.FromArgb(180, 130, 220);
-    public static Color AccentGold   { get; private set; } = Color.FromArgb(210, 160, 60);
+    public static Color AccentBlue   { get; private set; }
+    public static Color AccentGreen  { get; private set; }
+    public static Color AccentRed    { get; private set; }
+    public static Color AccentPurple { get; private set; }
+    public static Color AccentGold   { get; private set; }
 
-    public static Color StatusActive   { get; private set; } = Color.LimeGreen;
-    public static Color StatusInactive { get; private set; } = Color.Gray;
+    public static Color StatusActive   { get; private set; }
+    public static Color StatusInactive { get; private set; }
 
 
     static AppTheme()
